@@ -189,7 +189,7 @@ public static class GenerationEmitters
     {
         var calls = il.Body.Instructions.Where(i => i.Operand is Mono.Cecil.MethodReference m && (clover ? m.Name == "set_newItemIndex" : m.Name is "GiveItemPermanent" or "GiveItemTemp" or "GiveItemRented")).ToArray();
         if (calls.Length != (clover ? 1 : 3)) throw new InvalidOperationException("Fresh-item target sites changed");
-        foreach (var call in calls.Reverse())
+        foreach (var call in calls.AsEnumerable().Reverse())
         {
             var c = new ILCursor(il);
             // For the setter, the assigned value is mapped. For give calls, inserting before the
