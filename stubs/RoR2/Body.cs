@@ -254,18 +254,10 @@ namespace RoR2
         public int GetItemCountPermanent(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemStacks.Length ? itemStacks[(int)itemIndex] : 0;
         public int GetItemCountPermanent(ItemDef itemDef) => itemDef ? GetItemCountPermanent(itemDef.itemIndex) : 0;
 
-        /// <summary>The count that acts in game: the permanent stacks plus any temporary ones.</summary>
-        public int GetItemCountEffective(ItemIndex itemIndex)
-        {
-            int count = GetItemCountPermanent(itemIndex);
-            AddTemporaryCount(itemIndex, ref count);
-            return count;
-        }
+        /// <summary>The count that acts in game; the stand-in keeps no temporary stacks, so it is the permanent count.</summary>
+        public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex);
 
         public int GetItemCountEffective(ItemDef itemDef) => itemDef ? GetItemCountEffective(itemDef.itemIndex) : 0;
-
-        /// <summary>Temporary stacks (written by the generation part of the stand-in) add to the effective count here.</summary>
-        partial void AddTemporaryCount(ItemIndex itemIndex, ref int count);
 
         public void GiveItem(ItemIndex itemIndex, int count = 1)
         {
