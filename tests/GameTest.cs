@@ -47,6 +47,8 @@ namespace ZalsaTro.Tests
         public void Dispose()
         {
             GameHost.Stop();
+            // Tests that force procs replace the game's generator; the next test starts from a fresh one.
+            Util.rng = new Random();
             Console.SetOut(console);
             if (Directory.Exists(Root)) Directory.Delete(Root, true);
         }

@@ -121,6 +121,7 @@ public class PluginTests : GameTest
             foreach (int id in new[] { 17, 18 })
                 Assert.Contains("Item module " + id + " disabled; vanilla mechanics and descriptions retained: System.InvalidOperationException: Gesture preflight", Log);
             Assert.Equal(KeyOf(), Key);
+            Assert.Contains("LookingGlass not installed; optional item stats skipped.", Log);
 
             // Kjaro's IL re-runs on a changed body: the module drops and its key is replaced.
             broken = true;
