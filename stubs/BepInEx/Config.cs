@@ -20,26 +20,21 @@ namespace BepInEx.Configuration
             ConfigFilePath = Path.GetFullPath(configPath);
             OwnerMetadata = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
         public BepInPlugin OwnerMetadata { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         internal bool loading;
 
         public ConfigEntryBase this[string section, string key] =>
-            entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key) ?? throw new KeyNotFoundException("[" + section + "] " + key);
+            entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            ConfigEntryBase existing = entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
-            if (existing != null)
-                return existing as ConfigEntry<T> ?? throw new ArgumentException("[" + section + "] " + key + " is already bound as " + existing.SettingType.Name);
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription ?? ConfigDescription.Empty);
+            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             if (orphans.TryGetValue((section, key), out string text))
             {
                 orphans.Remove((section, key));
@@ -48,16 +43,14 @@ namespace BepInEx.Configuration
                 try { entry.SetSerializedValue(text); } finally { loading = false; }
             }
             entries.Add(entry);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
-        /// <summary>Reads the file; values of bound entries are set from it, the rest are kept for later binds.</summary>
+        /// <summary>Reads the file; its values are kept for later binds.</summary>
         public void Reload()
         {
-            loading = true;
-            try { Read(File.ReadAllLines(ConfigFilePath)); }
-            finally { loading = false; }
+            Read(File.ReadAllLines(ConfigFilePath));
         }
 
         void Read(string[] lines)
@@ -72,9 +65,8 @@ namespace BepInEx.Configuration
                 if (eq < 0) continue;
                 (string, string) id = (section, line.Substring(0, eq).Trim());
                 string value = line.Substring(eq + 1).Trim();
-                ConfigEntryBase bound = entries.FirstOrDefault(e => e.Definition.Section == id.Item1 && e.Definition.Key == id.Item2);
-                if (bound != null) bound.SetSerializedValue(value);
-                else { if (!orphans.ContainsKey(id)) orphanOrder.Add(id); orphans[id] = value; }
+                if (!orphans.ContainsKey(id)) orphanOrder.Add(id);
+                orphans[id] = value;
             }
         }
 
@@ -109,15 +101,13 @@ namespace BepInEx.Configuration
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
         public string Section { get; }
         public string Key { get; }
-        public override string ToString() => Section + "." + Key;
     }
 
     public class ConfigDescription
     {
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? "";
+            Description = description;
             AcceptableValues = acceptableValues;
         }
         public string Description { get; }
@@ -132,8 +122,6 @@ namespace BepInEx.Configuration
             Definition = definition;
             SettingType = settingType;
             Description = description;
-            if (description.AcceptableValues != null && !settingType.IsAssignableFrom(description.AcceptableValues.ValueType))
-                throw new ArgumentException("The acceptable values of " + definition + " are not of type " + settingType.Name);
             DefaultValue = defaultValue;
         }
 
@@ -157,7 +145,6 @@ namespace BepInEx.Configuration
 
         internal static string Format(object value) => value switch
         {
-            null => "",
             bool b => b ? "true" : "false",
             IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
             _ => value.ToString(),
@@ -165,13 +152,11 @@ namespace BepInEx.Configuration
 
         static object Parse(string text, Type type)
         {
-            if (type == typeof(string)) return text;
-            if (type.IsEnum) return Enum.Parse(type, text, true);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         protected object Clamp(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
-        protected void OnSettingChanged() { if (ConfigFile.SaveOnConfigSet && !ConfigFile.loading) ConfigFile.Save(); }
+        protected void OnSettingChanged() { if (!ConfigFile.loading) ConfigFile.Save(); }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -199,18 +184,14 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue must be at least minValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -219,7 +200,7 @@ namespace BepInEx.Configuration
         public T MaxValue { get; }
 
         // NaN is neither below nor above the range (CompareTo would call it below), so it passes unchanged.
-        static bool NaN(object value) => value is float f && float.IsNaN(f) || value is double d && double.IsNaN(d);
+        static bool NaN(object value) => value is float f && float.IsNaN(f);
 
         public override object Clamp(object value)
         {
@@ -228,8 +209,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => !NaN(value) && MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString() => "# Acceptable value range: From " + ConfigEntryBase.Format(MinValue) + " to " + ConfigEntryBase.Format(MaxValue);
     }

@@ -29,36 +29,28 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
         public BaseUnityPlugin Instance { get; set; }
-        public string Location { get; set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
-            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(GetType() + " has no BepInPlugin attribute");
-            if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info) || info.Instance)
-                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
+            Bootstrap.Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info);
             info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -87,8 +79,8 @@ namespace BepInEx.Bootstrap
         /// (its constructor takes that PluginInfo, then Awake runs).</summary>
         public static BaseUnityPlugin AddPlugin(GameObject host, Type pluginType)
         {
-            BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>() ?? throw new ArgumentException(pluginType + " has no BepInPlugin attribute");
-            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = pluginType.Assembly.Location };
+            BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>();
+            PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
             return (BaseUnityPlugin)host.AddComponent(pluginType);
         }
     }
@@ -97,7 +89,7 @@ namespace BepInEx.Bootstrap
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     /// <summary>Writes "[Level  :Source] message" lines to the console.</summary>
     public class ManualLogSource
@@ -106,11 +98,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => Console.Out.WriteLine("[{0,-7}:{1}] {2}", level, SourceName, data);
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

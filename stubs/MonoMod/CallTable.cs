@@ -105,7 +105,6 @@ namespace MonoMod.RuntimeDetour
         {
             if (ILHooks.Count == 0) { Body = null; return; }
             string file = Method.Module.Assembly.Location;
-            if (string.IsNullOrEmpty(file)) throw new NotSupportedException("IL hooks need the assembly file of " + Method.DeclaringType.FullName);
             using (var module = Mono.Cecil.ModuleDefinition.ReadModule(file, new Mono.Cecil.ReaderParameters { InMemory = true }))
             {
                 var definition = (Mono.Cecil.MethodDefinition)module.LookupToken(Method.MetadataToken);
@@ -120,9 +119,6 @@ namespace MonoMod.RuntimeDetour
     {
         public static void Add(MethodBase method, Delegate hook)
         {
-            ParameterInfo[] parameters = hook.GetType().GetMethod("Invoke").GetParameters();
-            if (parameters.Length != method.GetParameters().Length + (method.IsStatic ? 1 : 2) || !typeof(Delegate).IsAssignableFrom(parameters[0].ParameterType))
-                throw new ArgumentException("Hook delegate must take orig, then " + (method.IsStatic ? "" : "self and ") + "the arguments of " + method.Name);
             lock (HookedMethod.Sync) HookedMethod.Of(method).Hooks.Add(hook);
         }
 

@@ -13,7 +13,7 @@ using OperandType = Mono.Cecil.Cil.OperandType;
 
 namespace MonoMod.Cil
 {
-    public enum MoveType { Before, AfterLabel, After }
+    public enum MoveType { Before, After }
 
     // One manipulation pass over a freshly read method body.
     public class ILContext
@@ -46,7 +46,6 @@ namespace MonoMod.Cil
         {
             Next = type == MoveType.After ? instruction.Next : instruction;
             labels.Clear();
-            if (type == MoveType.AfterLabel) MoveAfterLabels();
             return this;
         }
 

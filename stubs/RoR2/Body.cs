@@ -203,7 +203,6 @@ namespace RoR2
 
     public partial class CharacterMaster : MonoBehaviour
     {
-        public TeamIndex teamIndex = TeamIndex.Monster;
         public GameObject bodyInstanceObject;
         public Inventory inventory { get; private set; }
         public MinionOwnership minionOwnership { get; private set; }
@@ -225,7 +224,6 @@ namespace RoR2
         public static CharacterBody Spawn(string bodyName, Vector3 position, TeamIndex teamIndex = TeamIndex.Monster)
         {
             CharacterMaster master = new GameObject(bodyName.Replace("Body", "") + "Master").AddComponent<CharacterMaster>();
-            master.teamIndex = teamIndex;
             GameObject bodyObject = new GameObject(bodyName);
             bodyObject.transform.position = position;
             CharacterBody body = bodyObject.AddComponent<CharacterBody>();
@@ -252,7 +250,6 @@ namespace RoR2
         int[] itemStacks = new int[0];
 
         public int GetItemCountPermanent(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemStacks.Length ? itemStacks[(int)itemIndex] : 0;
-        public int GetItemCountPermanent(ItemDef itemDef) => itemDef ? GetItemCountPermanent(itemDef.itemIndex) : 0;
 
         /// <summary>The count that acts in game; the stand-in keeps no temporary stacks, so it is the permanent count.</summary>
         public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex);
@@ -289,9 +286,9 @@ namespace RoR2
         public float health, shield, barrier;
         public bool isShieldRegenForced;
 
-        public float Networkhealth { get => health; set => health = value; }
-        public float Networkshield { get => shield; set => shield = value; }
-        public float Networkbarrier { get => barrier; set => barrier = value; }
+        public float Networkhealth { set => health = value; }
+        public float Networkshield { set => shield = value; }
+        public float Networkbarrier { set => barrier = value; }
         public float fullHealth => body ? body.maxHealth : 0f;
         public float fullShield => body ? body.maxShield : 0f;
         public float fullBarrier => body ? body.maxBarrier : 0f;

@@ -32,19 +32,18 @@ namespace RoR2
     public partial class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex { get; set; } = BuffIndex.None;
-        public bool canStack, isDebuff, isHidden, isElite, isCooldown;
+        public bool canStack, isDebuff, isHidden, isElite;
         public Color32 buffColor = new Color32(255, 255, 255, 255);
         public UnityEngine.Object iconSprite;
         public EliteDef eliteDef;
 
-        internal static BuffDef Make(string name, bool canStack = false, bool isDebuff = false, bool isElite = false, bool isCooldown = false)
+        internal static BuffDef Make(string name, bool canStack = false, bool isDebuff = false, bool isElite = false)
         {
             BuffDef def = CreateInstance<BuffDef>();
             def.name = name;
             def.canStack = canStack;
             def.isDebuff = isDebuff;
             def.isElite = isElite;
-            def.isCooldown = isCooldown;
             def.iconSprite = CreateInstance<ScriptableObject>();
             def.iconSprite.name = "tex" + name;
             return def;
@@ -79,7 +78,6 @@ namespace RoR2
         public static int itemCount => itemDefs.Length;
         public static IEnumerable<ItemDef> allItemDefs => itemDefs;
         public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemDefs.Length ? itemDefs[(int)itemIndex] : null;
-        public static ItemIndex FindItemIndex(string name) => Array.Find(itemDefs, d => d.name == name)?.itemIndex ?? ItemIndex.None;
     }
 
     public static partial class BuffCatalog
@@ -125,16 +123,14 @@ namespace RoR2
         public static partial class Buffs
         {
             public static BuffDef WarCryBuff = BuffDef.Make("WarCryBuff"), Slow80 = BuffDef.Make("Slow80", isDebuff: true),
-                ElementalRingsCooldown = BuffDef.Make("ElementalRingsCooldown", canStack: true, isCooldown: true), ArmorBoost = BuffDef.Make("ArmorBoost"),
-                OnFire = BuffDef.Make("OnFire", true, true), Bleeding = BuffDef.Make("Bleeding", true, true), Poisoned = BuffDef.Make("Poisoned", true, true),
-                AffixRed = BuffDef.Make("AffixRed", isElite: true), AffixBlue = BuffDef.Make("AffixBlue", isElite: true), AffixWhite = BuffDef.Make("AffixWhite", isElite: true),
-                AffixPoison = BuffDef.Make("AffixPoison", isElite: true), AffixHaunted = BuffDef.Make("AffixHaunted", isElite: true), AffixLunar = BuffDef.Make("AffixLunar", isElite: true);
+                ElementalRingsCooldown = BuffDef.Make("ElementalRingsCooldown", canStack: true), ArmorBoost = BuffDef.Make("ArmorBoost"),
+                OnFire = BuffDef.Make("OnFire", true, true),
+                AffixRed = BuffDef.Make("AffixRed", isElite: true), AffixBlue = BuffDef.Make("AffixBlue", isElite: true);
         }
 
         public static partial class Elites
         {
-            public static EliteDef Fire = EliteDef.Make("EliteFire", Buffs.AffixRed), Lightning = EliteDef.Make("EliteLightning", Buffs.AffixBlue), Ice = EliteDef.Make("EliteIce", Buffs.AffixWhite),
-                Poison = EliteDef.Make("ElitePoison", Buffs.AffixPoison), Haunted = EliteDef.Make("EliteHaunted", Buffs.AffixHaunted), Lunar = EliteDef.Make("EliteLunar", Buffs.AffixLunar);
+            public static EliteDef Fire = EliteDef.Make("EliteFire", Buffs.AffixRed), Lightning = EliteDef.Make("EliteLightning", Buffs.AffixBlue);
         }
     }
 
@@ -151,9 +147,8 @@ namespace RoR2
         public static partial class Buffs
         {
             public static BuffDef KillMoveSpeed = BuffDef.Make("KillMoveSpeed", canStack: true), ImmuneToDebuffReady = BuffDef.Make("ImmuneToDebuffReady", canStack: true),
-                ImmuneToDebuffCooldown = BuffDef.Make("ImmuneToDebuffCooldown", canStack: true, isCooldown: true), BearVoidReady = BuffDef.Make("BearVoidReady"),
-                BearVoidCooldown = BuffDef.Make("BearVoidCooldown", isCooldown: true), ElementalRingVoidCooldown = BuffDef.Make("ElementalRingVoidCooldown", canStack: true, isCooldown: true),
-                Blight = BuffDef.Make("Blight", true, true);
+                ImmuneToDebuffCooldown = BuffDef.Make("ImmuneToDebuffCooldown", canStack: true), BearVoidReady = BuffDef.Make("BearVoidReady"),
+                BearVoidCooldown = BuffDef.Make("BearVoidCooldown"), ElementalRingVoidCooldown = BuffDef.Make("ElementalRingVoidCooldown", canStack: true);
         }
     }
 

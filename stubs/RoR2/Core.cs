@@ -7,18 +7,17 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum TeamIndex { None = -1, Neutral, Player, Monster, Void }
+    public enum TeamIndex { None = -1, Neutral, Player, Monster }
 
-    public enum ProcType { Behemoth, ChainLightning, Rings, Seed, LightningStrikeOnHit, VoidLightning, SharedSuffering }
+    public enum ProcType { Behemoth, ChainLightning, Rings }
 
     [Flags]
-    public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2, DoT = 4, AOE = 8 }
+    public enum DamageType : uint { BypassArmor = 2, DoT = 4, AOE = 8 }
 
     public partial struct ProcChainMask
     {
         public uint mask;
         public void AddProc(ProcType procType) => mask |= 1u << (int)procType;
-        public void RemoveProc(ProcType procType) => mask &= ~(1u << (int)procType);
         public bool HasProc(ProcType procType) => (mask & (1u << (int)procType)) != 0;
     }
 
@@ -27,31 +26,21 @@ namespace RoR2
         public GameObject attacker, inflictor;
         public float damage, procCoefficient = 1f;
         public bool crit, rejected;
-        public Vector3 position, force;
+        public Vector3 position;
         public DamageType damageType;
         public ProcChainMask procChainMask;
     }
 
     public partial class DamageReport
     {
-        public readonly DamageInfo damageInfo;
-        public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
-        public readonly CharacterMaster victimMaster, attackerMaster;
         public readonly GameObject attacker;
-        public readonly float damageDealt, combinedHealthBeforeDamage;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
-            this.damageInfo = damageInfo;
-            this.victim = victim;
-            this.damageDealt = damageDealt;
-            this.combinedHealthBeforeDamage = combinedHealthBeforeDamage;
             attacker = damageInfo.attacker;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
-            attackerMaster = attackerBody ? attackerBody.master : null;
         }
     }
 
@@ -68,14 +57,11 @@ namespace RoR2
             public readonly float t;
             public FixedTimeStamp(float t) { this.t = t; }
             public static FixedTimeStamp now => new FixedTimeStamp(Time.fixedTime);
-            public float timeSince => now.t - t;
-            public bool hasPassed => t <= now.t;
-            public static FixedTimeStamp operator +(FixedTimeStamp a, float seconds) => new FixedTimeStamp(a.t + seconds);
         }
 
         /// <summary>
         /// Stand-in only: lets `seconds` of game time pass in fixed steps; each step advances the
-        /// clocks by Time.fixedDeltaTime and runs one StandIn.Tick (Start, FixedUpdate, Update).
+        /// clock by Time.fixedDeltaTime and runs one StandIn.Tick (Start, FixedUpdate, Update).
         /// </summary>
         public static void Advance(float seconds)
         {
@@ -83,7 +69,6 @@ namespace RoR2
             for (int i = 0; i < steps; i++)
             {
                 Time.fixedTime += Time.fixedDeltaTime;
-                Time.time += Time.fixedDeltaTime;
                 StandIn.Tick();
             }
         }
@@ -127,8 +112,7 @@ namespace RoR2
 
     public partial class Language
     {
-        public static Language currentLanguage { get; set; } = new Language();
-        public string name = "en";
+        public static Language currentLanguage { get; } = new Language();
 
         public string GetLocalizedStringByToken(string token) => english.TryGetValue(token, out string text) ? text : token;
 
@@ -208,7 +192,6 @@ namespace RoR2.ConVar
 {
     public abstract partial class BaseConVar
     {
-        public string name;
     }
 }
 

@@ -12,7 +12,6 @@ namespace EntityStates
     public partial class EntityState
     {
         public EntityStateMachine outer;
-        public GameObject gameObject => outer ? outer.gameObject : null;
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() { }
@@ -70,7 +69,6 @@ namespace RoR2
     /// <summary>Runs one entity state at a time; the state's methods go through the call table.</summary>
     public partial class EntityStateMachine : MonoBehaviour
     {
-        public string customName;
         public EntityState state { get; private set; }
 
         public void SetState(EntityState newState)
@@ -99,7 +97,6 @@ namespace RoR2
     public partial class CombatSquad : MonoBehaviour
     {
         readonly List<CharacterMaster> membersList = new List<CharacterMaster>();
-        public int memberCount => membersList.Count;
 
         public void AddMember(CharacterMaster memberMaster)
         {
@@ -110,7 +107,6 @@ namespace RoR2
             if (body && GetComponent<BossGroup>()) body.isBoss = true;
         }
 
-        public void RemoveMember(CharacterMaster memberMaster) => membersList.Remove(memberMaster);
         public bool ContainsMember(CharacterMaster master) => master && membersList.Contains(master);
     }
 

@@ -40,8 +40,7 @@ namespace RoR2
             Lightning = EquipmentDef.Make(), PassiveHealing = EquipmentDef.Make(), BurnNearby = EquipmentDef.Make(), Scanner = EquipmentDef.Make(),
             CrippleWard = EquipmentDef.Make(), Gateway = EquipmentDef.Make(), Tonic = EquipmentDef.Make(), Cleanse = EquipmentDef.Make(), FireBallDash = EquipmentDef.Make(),
             Recycle = EquipmentDef.Make(), GainArmor = EquipmentDef.Make(), LifestealOnHit = EquipmentDef.Make(), TeamWarCry = EquipmentDef.Make(),
-            DeathProjectile = EquipmentDef.Make(), GoldGat = EquipmentDef.Make(), AffixRed = EquipmentDef.Make(), AffixBlue = EquipmentDef.Make(),
-            AffixWhite = EquipmentDef.Make(), AffixPoison = EquipmentDef.Make(), AffixHaunted = EquipmentDef.Make(), AffixLunar = EquipmentDef.Make();
+            DeathProjectile = EquipmentDef.Make(), GoldGat = EquipmentDef.Make(), AffixRed = EquipmentDef.Make();
     } }
 
     public static partial class JunkContent { public static partial class Equipment {
@@ -154,7 +153,7 @@ namespace RoR2
         UserTargetInfo currentTarget;
         public Xoroshiro128Plus rng;
         public CharacterBody characterBody { get; private set; }
-        public EquipmentLocation activeEquipmentLocation { get; set; }
+        public EquipmentLocation activeEquipmentLocation { get; }
         EquipmentState state { get { EquipmentLocation location = activeEquipmentLocation; return inventory ? inventory.GetEquipment(ref location) : EquipmentState.empty; } }
         public EquipmentIndex equipmentIndex => state.equipmentIndex;
         public int stock => state.charges;

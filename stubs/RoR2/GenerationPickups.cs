@@ -50,7 +50,6 @@ namespace RoR2
     public static partial class PickupTransmutationManager
     {
         static readonly List<PickupIndex[]> groups = new List<PickupIndex[]>();
-        public static void AddGroup(PickupIndex[] group) => groups.Add(group);
         public static PickupIndex[] GetAvailableGroupFromPickupIndex(PickupIndex pickupIndex) => groups.FirstOrDefault(g => g.Contains(pickupIndex));
     }
 
@@ -90,7 +89,7 @@ namespace RoR2
     public partial class PlayerCharacterMasterController : MonoBehaviour
     {
         public static List<PlayerCharacterMasterController> instances { get; } = new List<PlayerCharacterMasterController>();
-        public bool isConnected { get; set; } = true;
+        public bool isConnected { get; } = true;
         public CharacterMaster master { get; private set; }
 
         void Awake() { master = GetComponent<CharacterMaster>(); instances.Add(this); }

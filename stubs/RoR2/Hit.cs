@@ -179,7 +179,7 @@ namespace RoR2
 
         public partial struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition; public float distanceSqr; }
 
-        public partial struct Result { public int hitCount; public HitPoint[] hitPoints; }
+        public partial struct Result { }
 
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex = TeamIndex.None;
@@ -204,7 +204,7 @@ namespace RoR2
             }
             HitPoint[] hitPoints = hits.ToArray();
             CallTable.Call(typeof(BlastAttack), "HandleHits", this, new object[] { hitPoints });
-            return new Result { hitCount = hitPoints.Length, hitPoints = hitPoints };
+            return new Result();
         }
 
         private void HandleHits(HitPoint[] hitPoints)

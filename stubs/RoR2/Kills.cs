@@ -51,7 +51,7 @@ namespace RoR2
         }
     }
 
-    public enum DotIndex { None = -1, Bleed, Burn, Poison, Blight }
+    public enum DotIndex { None = -1, Burn }
 
     /// <summary>Damage over time on one victim: each stack deals its damage every interval of its kind until its timer runs out.</summary>
     public partial class DotController : MonoBehaviour
@@ -63,22 +63,18 @@ namespace RoR2
             public DotIndex dotIndex;
             public DotDef dotDef;
             public GameObject attackerObject;
-            public TeamIndex attackerTeam;
             public float timer, damage;
             public DamageType damageType;
         }
 
         public static readonly DotDef[] dotDefs =
         {
-            new DotDef { interval = 0.25f, damageCoefficient = 0.2f, associatedBuff = RoR2Content.Buffs.Bleeding },
-            new DotDef { interval = 0.2f, damageCoefficient = 0.1f, associatedBuff = RoR2Content.Buffs.OnFire },
-            new DotDef { interval = 0.333f, damageCoefficient = 0.333f, associatedBuff = RoR2Content.Buffs.Poisoned },
-            new DotDef { interval = 0.333f, damageCoefficient = 0.2f, associatedBuff = DLC1Content.Buffs.Blight }
+            new DotDef { interval = 0.2f, damageCoefficient = 0.1f, associatedBuff = RoR2Content.Buffs.OnFire }
         };
 
         public CharacterBody victimBody;
         public readonly List<DotStack> dotStackList = new List<DotStack>();
-        readonly float[] dotTimers = new float[4];
+        readonly float[] dotTimers = new float[dotDefs.Length];
 
         void Awake() => victimBody = GetComponent<CharacterBody>();
 
@@ -94,7 +90,7 @@ namespace RoR2
             DotDef dotDef = dotDefs[(int)dotIndex];
             DotStack dotStack = new DotStack
             {
-                dotIndex = dotIndex, dotDef = dotDef, attackerObject = attackerObject, attackerTeam = attackerBody ? attackerBody.teamIndex : TeamIndex.None,
+                dotIndex = dotIndex, dotDef = dotDef, attackerObject = attackerObject,
                 timer = duration, damage = dotDef.damageCoefficient * (attackerBody ? attackerBody.damage : 0f) * damageMultiplier, damageType = DamageType.DoT
             };
             controller.dotStackList.Add(dotStack);

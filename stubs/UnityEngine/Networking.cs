@@ -1,4 +1,4 @@
-// Stand-in for Unity (UnityEngine.Networking, UNet): handler tables, byte serialization and a local loopback between client and server.
+// Stand-in for Unity (UnityEngine.Networking, UNet): handler tables and byte serialization.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,17 +8,15 @@ namespace UnityEngine.Networking
 {
     public delegate void NetworkMessageDelegate(NetworkMessage netMsg);
 
-    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    public struct NetworkInstanceId
     {
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
         public bool IsEmpty() => Value == 0;
         public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
-        public bool Equals(NetworkInstanceId other) => Value == other.Value;
         public override bool Equals(object o) => o is NetworkInstanceId id && id.Value == Value;
         public override int GetHashCode() => (int)Value;
-        public override string ToString() => Value.ToString();
     }
 
     public class NetworkWriter
@@ -55,7 +53,6 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
         public NetworkReader reader;
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
@@ -70,10 +67,8 @@ namespace UnityEngine.Networking
     /// other end's handler table, with the other end's connection as the sender.</summary>
     public class NetworkConnection
     {
-        static int ids;
         internal Func<Dictionary<short, NetworkMessageDelegate>> receiver;
         internal NetworkConnection remote;
-        public int connectionId { get; } = ids++;
         public bool isConnected => receiver != null;
 
         public virtual bool Send(short msgType, MessageBase msg)
@@ -81,14 +76,8 @@ namespace UnityEngine.Networking
             if (receiver == null || !receiver().TryGetValue(msgType, out NetworkMessageDelegate handler)) return false;
             var writer = new NetworkWriter();
             msg.Serialize(writer);
-            handler(new NetworkMessage { msgType = msgType, conn = remote, reader = new NetworkReader(writer.ToArray()) });
+            handler(new NetworkMessage { conn = remote, reader = new NetworkReader(writer.ToArray()) });
             return true;
-        }
-
-        public virtual void Disconnect()
-        {
-            receiver = null;
-            if (remote != null) { remote.receiver = null; NetworkServer.connections.Remove(remote); }
         }
     }
 
@@ -97,7 +86,6 @@ namespace UnityEngine.Networking
         /// <summary>Settable by the host and tests (stand-in only).</summary>
         public static bool active { get; set; }
         public static Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
-        public static List<NetworkConnection> connections { get; } = new List<NetworkConnection>();
         public static void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public static void UnregisterHandler(short msgType) => handlers.Remove(msgType);
 
@@ -109,36 +97,19 @@ namespace UnityEngine.Networking
     {
         public static List<NetworkClient> allClients { get; } = new List<NetworkClient>();
         public Dictionary<short, NetworkMessageDelegate> handlers { get; } = new Dictionary<short, NetworkMessageDelegate>();
-        public NetworkConnection connection { get; private set; }
+        public NetworkConnection connection { get; }
         public bool isConnected => connection != null && connection.isConnected;
-
-        public NetworkClient() { allClients.Add(this); }
-
-        /// <summary>Stand-in only: a client joined to this process's server through a loopback pair
-        /// (client sends reach NetworkServer.handlers; the server's replies reach this client's handlers).</summary>
-        public static NetworkClient ConnectLocal()
-        {
-            var client = new NetworkClient();
-            var toServer = new NetworkConnection { receiver = () => NetworkServer.handlers };
-            var toClient = new NetworkConnection { receiver = () => client.handlers, remote = toServer };
-            toServer.remote = toClient;
-            client.connection = toServer;
-            NetworkServer.connections.Add(toClient);
-            return client;
-        }
 
         public void RegisterHandler(short msgType, NetworkMessageDelegate handler) => handlers[msgType] = handler;
         public void UnregisterHandler(short msgType) => handlers.Remove(msgType);
         public bool Send(short msgType, MessageBase msg) => connection != null && connection.Send(msgType, msg);
-        public void Shutdown() { connection?.Disconnect(); allClients.Remove(this); }
     }
 
     public sealed class NetworkIdentity : MonoBehaviour
     {
         static uint next;
         public NetworkInstanceId netId { get; private set; }
-        /// <summary>Settable by the game stand-in and tests: the connection with authority over this object.</summary>
-        public NetworkConnection clientAuthorityOwner { get; set; }
+        public NetworkConnection clientAuthorityOwner { get; }
 
         void Awake() => netId = new NetworkInstanceId(++next);
     }

@@ -1,6 +1,5 @@
 // Stand-in for Unity (UnityEngine core objects): Object, GameObject, Component, Behaviour, MonoBehaviour, Transform, ScriptableObject and the StandIn driver.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -37,7 +36,6 @@ namespace UnityEngine
                 go.transform.SetParent(null, true);
                 Forget(go.transform);
             }
-            else if (obj is Transform) throw new InvalidOperationException("Destroying the Transform component is not allowed; destroy the GameObject.");
             try { if (obj is MonoBehaviour b && b.awoken) Lifecycle.Run(b, "OnDestroy"); }
             finally { Forget(obj); }
         }
@@ -48,25 +46,9 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original) => Clone(original);
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject go) return (T)(Object)Clone(go);
-            if (original is Component c)
-            {
-                int index = c.gameObject.components.IndexOf(c);
-                return (T)(Object)Clone(c.gameObject).components[index];
-            }
-            Object copy = (Object)original.MemberwiseClone();
-            copy.destroyed = false;
-            copy.name = original.name + "(Clone)";
-            live.Add(copy);
-            return (T)copy;
-        }
-
         // Clones the hierarchy, remaps references into it, then runs Awake on the clone's behaviours.
         static GameObject Clone(GameObject original)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>();
             var copies = new List<Component>();
             GameObject root = CloneTree(original, null, map, copies);
@@ -127,17 +109,14 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         Scene ownScene = SceneManager.GetActiveScene();
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(string name, params Type[] components)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform { go = this };
             this.components.Add(transform);
-            foreach (Type t in components) AddComponent(t);
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf { get; internal set; } = true;
         // A prefab (StandIn.Prefab) and its children are never active: no Awake, Update, physics or lookup.
@@ -148,17 +127,13 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
-            bool was = activeInHierarchy;
             activeSelf = value;
-            if (!was && activeInHierarchy)
-                foreach (MonoBehaviour b in GetComponentsInChildren<MonoBehaviour>().Where(b => !b.awoken)) Lifecycle.Awake(b);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
         {
-            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type == typeof(Transform)) throw new ArgumentException("Cannot add component of type " + type);
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
@@ -170,14 +145,6 @@ namespace UnityEngine
         public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
-            transform.Hierarchy().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = transform; t != null; t = t.parent) { T c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
-            return default;
-        }
     }
 
     public class Component : Object
@@ -185,13 +152,8 @@ namespace UnityEngine
         internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public override string name { get => go?.name; set { if (go != null) go.name = value; } }
+        public override string name { get => go?.name; }
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -204,7 +166,7 @@ namespace UnityEngine
         internal bool awoken, started;
     }
 
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         internal Transform() { }
@@ -217,16 +179,9 @@ namespace UnityEngine
             set => localPosition = parent != null ? value - parent.position : value;
         }
         public Transform parent { get; private set; }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        internal IEnumerable<Transform> Hierarchy() => new[] { this }.Concat(children.ToArray().SelectMany(c => c.Hierarchy()));
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            for (Transform t = newParent; t != null; t = t.parent)
-                if (t == this) throw new InvalidOperationException("A transform cannot be parented under itself.");
             Vector3 world = position;
             parent?.children.Remove(this);
             parent = newParent;

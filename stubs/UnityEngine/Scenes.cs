@@ -5,26 +5,19 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        internal Scene(int handle, string name) { this.handle = handle; this.name = name; }
-        public int handle { get; }
+        internal Scene(string name) { this.name = name; }
         public string name { get; }
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
-        public override bool Equals(object o) => o is Scene s && s == this;
-        public override int GetHashCode() => handle;
     }
 
     public static class SceneManager
     {
-        static int handles = 1;
-        static readonly Scene active = new Scene(1, "StandIn");
+        static readonly Scene active = new Scene("StandIn");
 
         public static Scene GetActiveScene() => active;
-        public static Scene CreateScene(string sceneName) => new Scene(++handles, sceneName);
+        public static Scene CreateScene(string sceneName) => new Scene(sceneName);
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
-            if (!go || go.transform.parent != null) throw new System.ArgumentException("Only root GameObjects can be moved to a scene.");
             go.scene = scene;
         }
     }
