@@ -2,9 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using MonoMod.RuntimeDetour;
 using UnityEngine;
 
 namespace RoR2
@@ -125,19 +122,9 @@ namespace EntityStates.HallowedCauldron
     public class GrantHexes : EntityState { void SpawnHex() { } }
 }
 
-namespace On
-{
-    /// <summary>Adds or removes a hook of T's method named like the calling event.</summary>
-    static class GenerationHookGen
-    {
-        internal static void Add<T>(Delegate hook, [CallerMemberName] string method = null) => HookEndpointManager.Add(typeof(T).GetMethod(method, (BindingFlags)60), hook);
-        internal static void Remove<T>(Delegate hook, [CallerMemberName] string method = null) => HookEndpointManager.Remove(typeof(T).GetMethod(method, (BindingFlags)60), hook);
-    }
-}
-
 namespace On.RoR2
 {
-    using static GenerationHookGen;
+    using static HookGen;
     using G = global::RoR2;
 
     public static partial class Run
@@ -168,7 +155,7 @@ namespace On.RoR2
 
 namespace On.EntityStates.HallowedCauldron
 {
-    using static GenerationHookGen;
+    using static HookGen;
     using G = global::EntityStates.HallowedCauldron;
 
     public static partial class DrainingItems
