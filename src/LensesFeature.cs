@@ -24,13 +24,14 @@ namespace ZalsaTro {
 
         /// <summary>
         /// Returns what the native brtrue.s tests: true skips the native instakill. A tracked boss
-        /// always skips it, and gets the bonus damage when the native chance rolls.
+        /// always skips it, and gets the bonus damage when the native chance rolls on a hit it could
+        /// fire on: one that was not blocked and deals damage.
         /// </summary>
         internal bool BossGate(bool nativeIsBoss, HealthComponent victim) {
             if (!active() || !NetworkServer.active || hit == null || !victim || !Bosses.Contains(victim.body)) return nativeIsBoss;
             CharacterBody holder = hit.attacker ? hit.attacker.GetComponent<CharacterBody>() : null;
             int items = holder && holder.inventory ? holder.inventory.GetItemCountEffective(DLC1Content.Items.CritGlassesVoid) : 0;
-            if (items > 0 && Util.CheckRoll(Batch2Rules.LensesChance(items, hit.procCoefficient), holder.master)) {
+            if (items > 0 && !hit.rejected && hit.damage > 0f && Util.CheckRoll(Batch2Rules.LensesChance(items, hit.procCoefficient), holder.master)) {
                 // The bonus is a separate raw hit before defenses. Its proc coefficient is 0, so it
                 // can never roll Lenses again.
                 victim.TakeDamage(new DamageInfo {

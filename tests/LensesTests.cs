@@ -59,6 +59,9 @@ namespace ZalsaTro.Tests
             CharacterBody boss = Monster("TitanBody", teleporterSquad);
             Assert.Equal(Bonus, Hit(boss));
             Assert.Equal(Native, Hit(boss, Body(TeamIndex.Player)));
+            // A blocked hit deals nothing, so the native roll cannot fire and there is no bonus.
+            boss.AddBuff(DLC1Content.Buffs.BearVoidReady);
+            Assert.Equal(0f, Hit(boss));
             CharacterBody summon = Monster("TitanGoldBody");
             summon.master.minionOwnership.SetOwner(boss.master);
             Assert.Equal(1000f, Hit(summon));
