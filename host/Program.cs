@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using LookingGlass.ItemStatsNameSpace;
+using MonoMod.RuntimeDetour;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -57,9 +59,12 @@ namespace ZalsaTro.Host
             string root = Path.Combine(Path.GetTempPath(), "zalsatro-host-" + Environment.ProcessId);
             GameHost.Start(root);
             for (int i = 0; i < 3; i++) StandIn.Tick();
+            bool lookingGlass = Chainloader.PluginInfos.ContainsKey("droppod.lookingglass");
             foreach (ItemDef item in ItemCatalog.allItemDefs)
             {
                 Console.WriteLine(item.name + ": " + Language.GetString(item.descriptionToken));
+                // LookingGlass's tooltip reaches its method through the call table, where the plug-in's hooks apply.
+                if (lookingGlass) Console.WriteLine(CallTable.Call(typeof(ItemStats), "GetItemDescription", null, item, 1, null));
             }
             GameHost.Stop();
             Directory.Delete(root, true);
