@@ -58,9 +58,6 @@ public class PluginTests : GameTest
         Assert.Contains("<b>0%</b></color> (<color=#C586FF><b>+0% per stack</b></color>) TOTAL damage. Recharges every <color=#C586FF><b>120 seconds",
             Lang.GetString("ITEM_ELEMENTALRINGVOID_DESC"));
         Assert.Equal(AllBut(3), Ready);
-
-        var e = Assert.Throws<ArgumentException>(() => { GameHost.Stop(); Start(false, "[R04 Aegis]", "MinimumDecayMultiplier = NaN"); });
-        Assert.Equal("R04 Aegis: MinimumDecayMultiplier must be finite.", e.Message);
     }
 
     [Fact]

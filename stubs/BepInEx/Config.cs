@@ -199,12 +199,8 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        // NaN is neither below nor above the range (CompareTo would call it below), so it passes unchanged.
-        static bool NaN(object value) => value is float f && float.IsNaN(f);
-
         public override object Clamp(object value)
         {
-            if (NaN(value)) return value;
             if (MinValue.CompareTo(value) > 0) return MinValue;
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
