@@ -28,7 +28,7 @@ namespace ZalsaTro.Tests
         protected void Start(bool lookingGlass = false, params string[] config)
         {
             Directory.CreateDirectory(Path.Combine(Root, "config"));
-            if (config.Length > 0) File.WriteAllLines(Path.Combine(Root, "config", Plugin.Guid + ".cfg"), config);
+            if (config.Length > 0) File.WriteAllLines(ConfigPath, config);
             Console.SetOut(log);
             GameHost.Start(Root, lookingGlass);
         }
