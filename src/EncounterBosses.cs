@@ -70,7 +70,7 @@ namespace ZalsaTro {
         }
 
         static bool Final(FinalEncounter kind, string name, CombatSquad squad, CharacterMaster master) {
-            return Batch2Rules.FinalBoss(kind, name, Member(squad, master), squad && Summon(squad, master));
+            return ProcRules.FinalBoss(kind, name, Member(squad, master), squad && Summon(squad, master));
         }
 
         static CombatSquad Squad(object encounter) {
@@ -84,7 +84,7 @@ namespace ZalsaTro {
             if (!body || !body.master) return false;
             CharacterMaster master = body.master;
             TeleporterInteraction teleporter = TeleporterInteraction.instance;
-            if (teleporter && teleporter.bossGroup && Batch2Rules.TeleporterBoss(Member(teleporter.bossGroup.combatSquad, master), Summon(teleporter.bossGroup.combatSquad, master))) return true;
+            if (teleporter && teleporter.bossGroup && ProcRules.TeleporterBoss(Member(teleporter.bossGroup.combatSquad, master), Summon(teleporter.bossGroup.combatSquad, master))) return true;
             string name = BodyCatalog.GetBodyName(body.bodyIndex);
             // Runs backward so that RemoveAt does not skip the next entry.
             for (int i = phases.Count - 1; i >= 0; i--) {

@@ -31,13 +31,13 @@ namespace ZalsaTro {
             if (!active() || !NetworkServer.active || hit == null || !victim || !Bosses.Contains(victim.body)) return nativeIsBoss;
             CharacterBody holder = hit.attacker ? hit.attacker.GetComponent<CharacterBody>() : null;
             int items = holder && holder.inventory ? holder.inventory.GetItemCountEffective(DLC1Content.Items.CritGlassesVoid) : 0;
-            if (items > 0 && !hit.rejected && hit.damage > 0f && Util.CheckRoll(Batch2Rules.LensesChance(items, hit.procCoefficient), holder.master)) {
+            if (items > 0 && !hit.rejected && hit.damage > 0f && Util.CheckRoll(ProcRules.LensesChance(items, hit.procCoefficient), holder.master)) {
                 // The bonus is a separate raw hit before defenses. Its proc coefficient is 0, so it
                 // can never roll Lenses again.
                 victim.TakeDamage(new DamageInfo {
                     attacker = hit.attacker,
                     inflictor = hit.attacker,
-                    damage = Batch2Rules.BossDamage(holder.damage, damage),
+                    damage = ProcRules.BossDamage(holder.damage, damage),
                     position = hit.position,
                     procCoefficient = 0f
                 });

@@ -119,11 +119,11 @@ namespace ZalsaTro
                 });
             });
 
-            InstallBatch2();
-            InstallBatch3();
-            InstallBatch4();
-            InstallBatch5();
-            InstallAuditFeatures();
+            InstallProcModules();
+            InstallDefensiveModules();
+            InstallKillModules();
+            InstallGenerationModules();
+            InstallIntegrationModules();
 
             // The language hook is installed after every module, so descriptions reflect the final
             // readiness flags.
@@ -139,34 +139,34 @@ namespace ZalsaTro
                 + ". Restart after settings changes. Identical version, settings and hook readiness required on every peer.");
         }
 
-        private void InstallBatch2()
+        private void InstallProcModules()
         {
             Install(5, settings.Lenses, () =>
             {
                 LensesFeature lenses = new LensesFeature(() => ready[5], settings.LensesDamage);
                 hooks.Add(lenses);
                 AddIL(5, typeof(HealthComponent), "TakeDamageProcess", il =>
-                    Batch2Emitters.LensesGate<HealthComponent>(il, lenses.BossGate));
+                    ProcEmitters.LensesGate<HealthComponent>(il, lenses.BossGate));
                 foreach (string phaseName in EncounterBosses.PhaseTypes)
                 {
                     Type phase = typeof(Run).Assembly.GetType(phaseName, true);
                     AddIL(5, phase, "OnEnter", il =>
                     {
-                        Batch2Patterns.ValidatePhase(il.Method, "phaseScriptedCombatEncounter");
-                        Batch2Emitters.AtReturn<EntityStates.EntityState>(il, lenses.Bosses.RegisterPhase);
+                        ProcPatterns.ValidatePhase(il.Method, "phaseScriptedCombatEncounter");
+                        ProcEmitters.AtReturn<EntityStates.EntityState>(il, lenses.Bosses.RegisterPhase);
                     });
                 }
                 AddIL(5, typeof(SolusWebMissionController), "Awake", il =>
                 {
-                    Batch2Patterns.ValidatePhase(il.Method, "combatSquad");
-                    Batch2Emitters.AtReturn<SolusWebMissionController>(il, lenses.Bosses.RegisterSolus);
+                    ProcPatterns.ValidatePhase(il.Method, "combatSquad");
+                    ProcEmitters.AtReturn<SolusWebMissionController>(il, lenses.Bosses.RegisterSolus);
                 });
                 lenses.Enable();
             });
             Install(6, settings.Behemoth, () =>
             {
                 AddIL(6, typeof(GlobalEventManager), "OnHitAllProcess", il =>
-                    Batch2Emitters.BehemothMark<BlastAttack>(il, blast =>
+                    ProcEmitters.BehemothMark<BlastAttack>(il, blast =>
                     {
                         // Only blasts created by this call site are tagged, so HandleHits rescales
                         // them and leaves every other BlastAttack alone. The weak table lets a
@@ -177,15 +177,15 @@ namespace ZalsaTro
                 // Untagged blasts, and all blasts while the module is off, keep the native damage
                 // unchanged.
                 AddIL(6, typeof(BlastAttack), "HandleHits", il =>
-                    Batch2Emitters.BehemothDamage<BlastAttack>(il, (native, blast, distance) =>
+                    ProcEmitters.BehemothDamage<BlastAttack>(il, (native, blast, distance) =>
                         ready[6] && behemothBlasts.TryGetValue(blast, out _)
-                            ? native * Batch2Rules.BehemothCoefficient(distance, blast.radius, settings.BehemothEdge) / 0.6f
+                            ? native * ProcRules.BehemothCoefficient(distance, blast.radius, settings.BehemothEdge) / 0.6f
                             : native));
             });
             Install(7, settings.Seed, () =>
             {
                 AddIL(7, typeof(GlobalEventManager), "ProcessHitEnemy", il =>
-                    Batch2Emitters.Seed(il, () => ready[7], settings.SeedHeal));
+                    ProcEmitters.Seed(il, () => ready[7], settings.SeedHeal));
             });
             Install(8, settings.Singularity, () =>
             {
@@ -201,7 +201,7 @@ namespace ZalsaTro
                     throw new InvalidOperationException("Singularity native detonation/pull timing changed; refusing to multiply a modified prefab.");
                 }
                 AddIL(8, typeof(GlobalEventManager), "ProcessHitEnemy", il =>
-                    Batch2Emitters.Singularity(il, () => ready[8], settings.SingularityDamage, settings.SingularityCooldown));
+                    ProcEmitters.Singularity(il, () => ready[8], settings.SingularityDamage, settings.SingularityCooldown));
             });
         }
 
@@ -256,7 +256,7 @@ namespace ZalsaTro
             }
         }
 
-        private void InstallBatch3()
+        private void InstallDefensiveModules()
         {
             // The icon is copied here rather than in Awake because the DLC1 content fields are
             // read only after the game has loaded.
@@ -313,11 +313,11 @@ namespace ZalsaTro
                 AddIL(13, typeof(HealthComponent), "TakeDamageProcess", il =>
                     DefenseEmitters.WakeDamage<HealthComponent, DamageInfo>(il, defense.Wake.Reduce));
                 AddIL(13, typeof(ProjectileManager), "InitializeProjectile", il =>
-                    Batch2Emitters.AtReturn<ProjectileController>(il, defense.Wake.Projectile));
+                    ProcEmitters.AtReturn<ProjectileController>(il, defense.Wake.Projectile));
                 AddIL(13, typeof(ProjectileController), "SetOwner", il =>
-                    Batch2Emitters.AtReturn<ProjectileController>(il, defense.Wake.Projectile));
+                    ProcEmitters.AtReturn<ProjectileController>(il, defense.Wake.Projectile));
                 AddIL(13, typeof(ProjectileController), "Start", il =>
-                    Batch2Emitters.AtReturn<ProjectileController>(il, defense.Wake.ProjectileFallback));
+                    ProcEmitters.AtReturn<ProjectileController>(il, defense.Wake.ProjectileFallback));
                 AddIL(13, typeof(DotController), "OnDotStackAddedServer", il =>
                     DefenseEmitters.DotAdded<object>(il, defense.Wake.DotAdded));
                 AddIL(13, typeof(DotController), "EvaluateDotStacksForType", il =>
@@ -333,7 +333,7 @@ namespace ZalsaTro
             defense.Enable();
         }
 
-        private void InstallBatch4()
+        private void InstallKillModules()
         {
             KillFeature feature = new KillFeature(settings, ready);
             Install(14, settings.Berzerker, () =>
@@ -362,7 +362,7 @@ namespace ZalsaTro
             feature.Enable();
         }
 
-        private void InstallBatch5()
+        private void InstallGenerationModules()
         {
             Install(17, settings.Gesture, () =>
             {
@@ -437,7 +437,7 @@ namespace ZalsaTro
             });
         }
 
-        private void InstallAuditFeatures()
+        private void InstallIntegrationModules()
         {
             Install(19, settings.LaserScope, () =>
             {

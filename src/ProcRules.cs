@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using R2API;
 namespace ZalsaTro;
-public static class Batch2Rules {
+public static class ProcRules {
  public static readonly IReadOnlyDictionary<FinalEncounter,string[]> Bodies=new Dictionary<FinalEncounter,string[]>{
   [FinalEncounter.Mithrix]=new[]{"BrotherBody","BrotherHurtBody","BrotherThroneBody"},
   [FinalEncounter.FalseSon]=new[]{"FalseSonBossBody","FalseSonBossBodyLunarShard","FalseSonBossBodyBrokenLunarShard"},

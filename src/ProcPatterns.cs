@@ -10,7 +10,7 @@ namespace ZalsaTro;
 /// Locators for native IL sites. Each match must be unique, so a changed game method throws at load
 /// instead of being patched in the wrong place.
 /// </summary>
-public static class Batch2Patterns {
+public static class ProcPatterns {
  static bool Field(Instruction i,string name)=>i.Operand is FieldReference f&&f.Name==name;
  static bool Call(Instruction i,string name)=>i.Operand is MethodReference m&&m.Name==name;
  static int Local(Instruction i)=>i.Operand is VariableDefinition v?v.Index:-1;
@@ -55,31 +55,31 @@ public static class Batch2Patterns {
  /// </summary>
  public static void ValidatePhase(MethodDefinition method,string field){if(!method.Body.Instructions.Any(i=>Field(i,field))||method.Body.Instructions.Count(i=>i.OpCode==OpCodes.Ret)!=1)throw new InvalidOperationException("Encounter phase ownership changed: "+method.FullName);}
 }
-public static class Batch2Emitters {
+public static class ProcEmitters {
  /// <summary>
  /// Inserted after the procCoefficient load, so the delegate's result replaces that value on the
  /// stack.
  /// </summary>
- public static void Seed(ILContext il,Func<bool> active,float heal){var c=new ILCursor(il){Index=Batch2Patterns.Seed(il.Body.Instructions)+1};c.EmitDelegate<Func<float,float>>(native=>Batch2Rules.SeedScale(native,active(),heal));}
+ public static void Seed(ILContext il,Func<bool> active,float heal){var c=new ILCursor(il){Index=ProcPatterns.Seed(il.Body.Instructions)+1};c.EmitDelegate<Func<float,float>>(native=>ProcRules.SeedScale(native,active(),heal));}
  /// <summary>
  /// Edits run from the highest index down, so an insertion at one site leaves the earlier site's
  /// index valid.
  /// </summary>
- public static void Singularity(ILContext il,Func<bool> active,float damage,int cooldown){int damageIndex=Batch2Patterns.SingularityDamage(il.Body.Instructions);int cooldownIndex=Batch2Patterns.SingularityCooldown(il.Body.Instructions);foreach(var edit in new[]{(damageIndex,damage),(cooldownIndex,(float)cooldown)}.OrderByDescending(x=>x.Item1))Emitters.Constant(il,edit.Item1,active,edit.Item2);}
+ public static void Singularity(ILContext il,Func<bool> active,float damage,int cooldown){int damageIndex=ProcPatterns.SingularityDamage(il.Body.Instructions);int cooldownIndex=ProcPatterns.SingularityCooldown(il.Body.Instructions);foreach(var edit in new[]{(damageIndex,damage),(cooldownIndex,(float)cooldown)}.OrderByDescending(x=>x.Item1))Emitters.Constant(il,edit.Item1,active,edit.Item2);}
  /// <summary>
  /// The delegate receives the native isBoss result and argument 0. Its return value is what
  /// brtrue.s tests.
  /// </summary>
- public static void LensesGate<TVictim>(ILContext il,Func<bool,TVictim,bool> gate){int boss=Batch2Patterns.LensesBossGate(il.Body.Instructions);var c=new ILCursor(il){Index=boss+1};c.Emit(OpCodes.Ldarg_0);c.EmitDelegate<Func<bool,TVictim,bool>>(gate);}
+ public static void LensesGate<TVictim>(ILContext il,Func<bool,TVictim,bool> gate){int boss=ProcPatterns.LensesBossGate(il.Body.Instructions);var c=new ILCursor(il){Index=boss+1};c.Emit(OpCodes.Ldarg_0);c.EmitDelegate<Func<bool,TVictim,bool>>(gate);}
  /// <summary>
  /// Emitted just before Fire, so mark receives, and must return, the blast instance that Fire is
  /// called on.
  /// </summary>
- public static void BehemothMark<TBlast>(ILContext il,Func<TBlast,TBlast> mark)=>new ILCursor(il){Index=Batch2Patterns.BehemothFire(il.Body.Instructions)}.EmitDelegate<Func<TBlast,TBlast>>(mark);
+ public static void BehemothMark<TBlast>(ILContext il,Func<TBlast,TBlast> mark)=>new ILCursor(il){Index=ProcPatterns.BehemothFire(il.Body.Instructions)}.EmitDelegate<Func<TBlast,TBlast>>(mark);
  public static void BehemothDamage<TBlast>(ILContext il,Func<float,TBlast,float,float> damage) {
   // The delegate gets baseDamage, argument 0 and the distance in local 3. Its result replaces
   // baseDamage before the multiply.
-  int baseDamage=Batch2Patterns.BlastBaseDamage(il.Body.Instructions);Batch2Patterns.BlastDistance(il.Body.Instructions);var c=new ILCursor(il){Index=baseDamage+1};c.Emit(OpCodes.Ldarg_0);c.Emit(OpCodes.Ldloc_3);c.EmitDelegate<Func<float,TBlast,float,float>>(damage);
+  int baseDamage=ProcPatterns.BlastBaseDamage(il.Body.Instructions);ProcPatterns.BlastDistance(il.Body.Instructions);var c=new ILCursor(il){Index=baseDamage+1};c.Emit(OpCodes.Ldarg_0);c.Emit(OpCodes.Ldloc_3);c.EmitDelegate<Func<float,TBlast,float,float>>(damage);
  }
  /// <summary>
  /// MoveAfterLabels retargets branches that jumped to the return onto the emitted code, so the
