@@ -86,12 +86,12 @@ namespace ZalsaTro
                 // 3 stacks give 8 + 10 = 18 s.
                 case 13: Number("Native stolen power duration", 8 + 5.0 * (m - 1), "s");
                     P("Reduction vs matching elites while empowered", s.WakeReduction); break;
-                case 14: double f0 = KillRules.FrenzyBase(m, s.FrenzyFirst, s.FrenzyAdditional);
+                case 14: double duration = KillRules.FrenzyBase(m, s.FrenzyFirst, s.FrenzyAdditional);
                     double cap = KillRules.FrenzyBase(m, s.FrenzyAllowance, s.FrenzyAllowanceAdditional);
-                    Number("Base Frenzy duration", f0, "s"); Number("Bonus allowance at activation", cap, "s");
+                    Number("Base Frenzy duration", duration, "s"); Number("Bonus allowance at activation", cap, "s");
                     // The allowance only counts when kills can extend Frenzy, because Earn adds
                     // nothing with a zero per-kill bonus.
-                    Number("Maximum duration per activation", f0 + (s.FrenzyBonus > 0 ? cap : 0), "s");
+                    Number("Maximum duration per activation", duration + (s.FrenzyBonus > 0 ? cap : 0), "s");
                     Number("Extension per subsequent kill", s.FrenzyBonus, "s"); break;
                 case 15: double interval = KillRules.HarpoonInterval(m, s.HarpoonFirst, s.HarpoonAdditional);
                     P("Maximum on-kill speed bonus", s.HarpoonStacks * s.HarpoonSpeed);

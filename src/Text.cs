@@ -79,10 +79,10 @@ namespace ZalsaTro
             if (index == 13) return native + " " + Highlight("Take " + P(s.WakeReduction) + " less damage from matching elites while you have their stolen power or active aspect.");
             string lensText = "Against teleporter and final bosses, procs instead add " + P(s.LensesDamage) + " of your damage stat.";
             if (index == 5) return native + " " + Highlight(lensText);
-            string beheadText = "Damage decreases linearly from 60% TOTAL damage at the center to " + P(s.BehemothEdge) + " at the edge.";
+            string behemothText = "Damage decreases linearly from 60% TOTAL damage at the center to " + P(s.BehemothEdge) + " at the edge.";
             if (index == 6)
             {
-                if (token.EndsWith("_PICKUP")) return native + " " + Highlight(beheadText);
+                if (token.EndsWith("_PICKUP")) return native + " " + Highlight(behemothText);
                 return native.Replace("<style=cStack>(+1.5m per stack)</style>", "(" + Highlight("+2.5m per stack") + ")")
                     .Replace("TOTAL damage to nearby enemies.", "TOTAL damage " + Highlight("at the center, decreasing linearly to " + P(s.BehemothEdge) + " at the edge") + ".");
             }
@@ -114,8 +114,8 @@ namespace ZalsaTro
             {
                 // Keeps the text up to and including the period before ". Decrease". If the marker
                 // is absent, IndexOf gives -1 and the kept prefix is empty.
-                string original1 = native.Substring(0, native.IndexOf(". Decrease", System.StringComparison.Ordinal) + 1);
-                return original1 + " " + Highlight("Reduce attack speed by " + P(s.AttackPenalty) + " per stack and armor by " + N(s.ArmorPenalty) + " per stack.");
+                string kept = native.Substring(0, native.IndexOf(". Decrease", System.StringComparison.Ordinal) + 1);
+                return kept + " " + Highlight("Reduce attack speed by " + P(s.AttackPenalty) + " per stack and armor by " + N(s.ArmorPenalty) + " per stack.");
             }
             if (index == 2) return native.Replace("<style=cIsDamage>300%</style>", Highlight(P(s.KjaroDamage))).Replace("<style=cStack>(+300% per stack)</style>", "(" + Highlight("+" + P(s.KjaroDamage) + " per stack") + ")").Replace("TOTAL damage over time.", "TOTAL damage " + Highlight("over the full duration within " + N(s.KjaroRadius) + " m") + ".");
             if (index == 3) return native.Replace("<style=cIsUtility>3s</style>", Highlight(N(s.SlowSeconds) + "s")).Replace("<style=cStack>(+3s per stack)</style>", "(" + Highlight("+" + N(s.SlowSeconds) + "s per stack") + ")").Replace("<style=cIsDamage>250%</style>", Highlight(P(s.RunaldDamage))).Replace("<style=cStack>(+250% per stack)</style>", "(" + Highlight("+" + P(s.RunaldDamage) + " per stack") + ")");
