@@ -51,7 +51,7 @@ namespace ZalsaTro {
             int start = Patterns.RadiusFilter(il.Body.Instructions);
             // The overlap target is the local stored by the instruction just before the matched
             // pattern.
-            var local = il.Body.Instructions[start - 1].Operand as Mono.Cecil.Cil.VariableDefinition;
+            var local = il.Body.Instructions[start - 1].Operand as VariableDefinition;
             if (local == null) throw new InvalidOperationException("Overlap target local changed");
             var hurt = new ILCursor(il) { Index = start + 1 };
             // The bool already on the stack becomes filter's first argument, followed by this and

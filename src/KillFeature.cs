@@ -71,7 +71,7 @@ internal sealed class KillFeature:IDisposable {
   Activation a;if(activations.TryGetValue(body,out a)&&a.entry.buffIndex==RoR2Content.Buffs.WarCryBuff.buffIndex&&Timers(body).Remove(a.entry))body.RemoveBuff(a.entry.buffIndex);
   activations.Remove(body);
  }
- void Inventory(CharacterBody body){if(!NetworkServer.active)return;if(ready[14]&&Count(body,RoR2Content.Items.WarCryOnMultiKill)<=0)ClearFrenzy(body);if(ready[15]&&Count(body,DLC1Content.Items.MoveSpeedOnKill)<=0)body.ClearTimedBuffs(RoR2.DLC1Content.Buffs.KillMoveSpeed);}
+ void Inventory(CharacterBody body){if(!NetworkServer.active)return;if(ready[14]&&Count(body,RoR2Content.Items.WarCryOnMultiKill)<=0)ClearFrenzy(body);if(ready[15]&&Count(body,DLC1Content.Items.MoveSpeedOnKill)<=0)body.ClearTimedBuffs(DLC1Content.Buffs.KillMoveSpeed);}
  void Destroyed(CharacterBody body)=>activations.Remove(body);
  /// <summary>
  /// Weak keys let destroyed bodies be collected, and Destroyed also removes them explicitly.
@@ -81,7 +81,7 @@ internal sealed class KillFeature:IDisposable {
   // The native handler runs first. Victims still alive afterwards keep their buffs.
   orig(manager,report);var body=report.victimBody;if(!body||Alive(body)||!NetworkServer.active)return;
   if(ready[14])ClearFrenzy(body);
-  if(ready[15])body.ClearTimedBuffs(RoR2.DLC1Content.Buffs.KillMoveSpeed);
+  if(ready[15])body.ClearTimedBuffs(DLC1Content.Buffs.KillMoveSpeed);
  }
  public void Dispose(){On.RoR2.GlobalEventManager.OnCharacterDeath-=Death;CharacterBody.onBodyInventoryChangedGlobal-=Inventory;CharacterBody.onBodyDestroyGlobal-=Destroyed;}
  sealed class Activation{internal CharacterBody.TimedBuff entry;internal float spent,allowance;}

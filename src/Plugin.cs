@@ -15,7 +15,7 @@ using UnityEngine.Networking;
 
 namespace ZalsaTro
 {
-    [BepInPlugin("com.valteto.ror2.items", "ZalsaTro", "1.0.0")]
+    [BepInPlugin(Guid, "ZalsaTro", Version)]
     [BepInDependency("com.bepis.r2api.content_management", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("droppod.lookingglass", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
@@ -134,7 +134,7 @@ namespace ZalsaTro
             // finished.
             RefreshNetworkKey();
             // The flags are printed in id order, from 0 to 20.
-            Logger.LogInfo("ZalsaTro 1.0.0: V01/L03/G05/G06/G08/V02/R06/G03/V04/V03/L02/R01/R04/R03/G01/G02/R05/L01/G07/R02/R07 ready = "
+            Logger.LogInfo("ZalsaTro " + Version + ": V01/L03/G05/G06/G08/V02/R06/G03/V04/V03/L02/R01/R04/R03/G01/G02/R05/L01/G07/R02/R07 ready = "
                 + string.Join(",", ready)
                 + ". Restart after settings changes. Identical version, settings and hook readiness required on every peer.");
         }
@@ -798,7 +798,7 @@ namespace ZalsaTro
             }
             // The key covers the settings fingerprint and every readiness flag, so a peer whose
             // module failed gets a different key than one whose module loaded.
-            networkKey = "com.valteto.ror2.items;1.0.0;" + settings.Fingerprint(string.Join(",", ready));
+            networkKey = Guid + ";" + Version + ";" + settings.Fingerprint(string.Join(",", ready));
             NetworkModCompatibilityHelper.networkModList = NetworkModCompatibilityHelper.networkModList.Append(networkKey).ToArray();
         }
 
